@@ -200,19 +200,24 @@ namespace NotRokatuschLoader
                 return false;
             }
 
-            DirectoryInfo dirInfo = new DirectoryInfo(targetPath);
-
-            FileInfo[] fileInfoSubItems = dirInfo.GetFiles();
-            long subItemCountFiles = fileInfoSubItems != null ? fileInfoSubItems.Length : 0;
-
-            DirectoryInfo[] dirInfoSubItems = dirInfo.GetDirectories();
-            long subItemCountDirectories = dirInfoSubItems != null ? dirInfoSubItems.Length : 0;
-
-            if (subItemCountFiles == 0 && subItemCountDirectories == 0 && WriteCheckValid(targetPath))
+            try
             {
-                validTargetPath = targetPath;
-                return true;
+                // A folder whose contents can't be listed is reported as invalid.
+                DirectoryInfo dirInfo = new DirectoryInfo(targetPath);
+
+                FileInfo[] fileInfoSubItems = dirInfo.GetFiles();
+                long subItemCountFiles = fileInfoSubItems != null ? fileInfoSubItems.Length : 0;
+
+                DirectoryInfo[] dirInfoSubItems = dirInfo.GetDirectories();
+                long subItemCountDirectories = dirInfoSubItems != null ? dirInfoSubItems.Length : 0;
+
+                if (subItemCountFiles == 0 && subItemCountDirectories == 0 && WriteCheckValid(targetPath))
+                {
+                    validTargetPath = targetPath;
+                    return true;
+                }
             }
+            catch { }
 
             return false;
         }
