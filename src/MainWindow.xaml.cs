@@ -286,15 +286,15 @@ namespace NotRokatuschLoader
 
         private void StartFolderBrowser()
         {
-            using (FolderBrowserDialog openFileDialog = new FolderBrowserDialog())
+            using (FolderBrowserDialog folderBrowserDialog = new FolderBrowserDialog())
             {
-                openFileDialog.Description = "Install folder for Not Rokatusch binaries";
-                openFileDialog.RootFolder = Environment.SpecialFolder.MyComputer;
+                folderBrowserDialog.Description = "Install folder for Not Rokatusch binaries";
+                folderBrowserDialog.RootFolder = Environment.SpecialFolder.MyComputer;
                 
                 // Only OK replaces the text. Cancelling keeps the previous path.
-                if (openFileDialog.ShowDialog(this) == System.Windows.Forms.DialogResult.OK)
+                if (folderBrowserDialog.ShowDialog(this) == System.Windows.Forms.DialogResult.OK)
                 {
-                    this.targetFolderTextBox.Text = openFileDialog.SelectedPath;
+                    this.targetFolderTextBox.Text = folderBrowserDialog.SelectedPath;
                 }
             }
         }
