@@ -110,9 +110,9 @@ namespace NotRokatuschLoader
                 this.targetFolderTextBox.Text = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), companyName, productFolderName);
                 this.targetFolderTextBox.Focus();
             }
-            else if (GetValidTargetPath(this.targetFolderTextBox.Text, out string tempTargetPath))
+            else if (GetValidTargetPath(this.targetFolderTextBox.Text, out string validTargetPath))
             {
-                await InstallAppAsync(tempTargetPath);
+                await InstallAppAsync(validTargetPath);
             }
             else
             {
